@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using MakefileGenerator;
 using Xunit;
 
 // The tests change the current folder and Console's writers.
