@@ -118,9 +118,12 @@ namespace MakefileGenerator.Tests
       [Fact]
       public void VPathHoldsSdkSourceFoldersAndWarnsOfMissingFiles()
       {
-         string makefile = Generate(@"$(BREWMPSDK)\samples\app.c;lib\missing.c", "app.mod");
+         // A rooted source that exists, with no SDK folder set, keeps its own folder.
+         Environment.SetEnvironmentVariable("BREWMP_PLATFORM", null);
+         File.WriteAllText(@"src\x.c", "");
+         string makefile = Generate(@"$(BREWMPSDK)\samples\app.c;lib\missing.c;" + _workDir + @"/src\x.c", "app.mod");
 
-         Assert.Contains("VPATH += . \\\n\t$(BREWMP_PLATFORM_DIR)/samples\n", makefile);
+         Assert.Contains("VPATH += . \\\n\t$(BREWMP_PLATFORM_DIR)/samples \\\n\t" + _workDir + "/src\n", makefile);
          Assert.Contains(@"File not found: lib\missing.c", _output);
       }
 

@@ -571,7 +571,7 @@ namespace MakefileGenerator
                {
                   if ( Path.IsPathRooted(file) )
                   {
-                    if(file.ToLower().StartsWith(envVariable.ToLower()))
+                    if(!string.IsNullOrEmpty(envVariable) && file.ToLower().StartsWith(envVariable.ToLower()))
                     {
                       newPath = "$(BREWMP_PLATFORM_DIR)" + file.Substring(envVariable.Length);
                       if ( newPath.Contains("\\"))
