@@ -33,9 +33,7 @@ namespace MakefileGenerator
 
       public MakefileGenerator(CommandArguments args)
       {
-         string[] sources     = new string[0];
-         string sourceString  = args["f"];
-         sources              = sourceString.Split(';');
+         string[] sources     = args["f"].Split(';');
          _includeDirs         = args["d"].Split(';');
          _makefilePath        = args["m"];
          _targetName          = args["t"];
@@ -53,8 +51,7 @@ namespace MakefileGenerator
          string rearrangedString;
          if(args["v"] != null)   // Eg. string s = "Win32_debug?LIBDIRS=\"\"|Win32_Release?LIBDIRS=''|ARM_Debug?LIBDIRS=c:\|ARM_Release?LIBDIRS=c:\";
          {
-            string str = args["v"];
-            rearrangedString = str.Trim('|');
+            rearrangedString = args["v"].Trim('|');
             _variantSettings = rearrangedString.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
          }
          if(args["p"] != null)
@@ -422,7 +419,7 @@ namespace MakefileGenerator
                }
                catch ( Exception exception )
                {
-                  Console.Error.WriteLine(exception.Message.ToString());
+                  Console.Error.WriteLine(exception.Message);
                   return 2;
                }
          return 0;
