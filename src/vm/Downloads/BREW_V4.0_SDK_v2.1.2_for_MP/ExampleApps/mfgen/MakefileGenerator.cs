@@ -272,22 +272,22 @@ namespace MakefileGenerator
                      if ( _pkgFiles.Contains ( "|ARM|") )
                      {
                         
-                        string pkgFilesConfig1 = _pkgFiles.Substring(0,_pkgFiles.IndexOf("|ARM|"));
-                        string pkgFilesConfig2 = _pkgFiles.Substring (_pkgFiles.IndexOf("|ARM|") + "|ARM|".Length) ;
+                        string pkgFilesWin32 = _pkgFiles.Substring(0,_pkgFiles.IndexOf("|ARM|"));
+                        string pkgFilesArm = _pkgFiles.Substring (_pkgFiles.IndexOf("|ARM|") + "|ARM|".Length) ;
                         string pkgFilesString   = "";
                         string pkgFilesSpecific ;
-                        if ( pkgFilesConfig1.Contains ( "|Win32_Debug|")  && pkgFilesConfig1.Contains ( "|Win32_Release|"))
+                        if ( pkgFilesWin32.Contains ( "|Win32_Debug|")  && pkgFilesWin32.Contains ( "|Win32_Release|"))
                         {
-                            string pkgFilesConfig1ConfigWin32_Debug = pkgFilesConfig1.Substring(pkgFilesConfig1.IndexOf("|Win32_Debug|")+"|Win32_Debug|".Length);
-                            pkgFilesConfig1ConfigWin32_Debug = pkgFilesConfig1ConfigWin32_Debug.Substring(0, pkgFilesConfig1ConfigWin32_Debug.IndexOf("|Win32_Release|"));
-                            string pkgFilesConfig1ConfigWin32_Release = pkgFilesConfig1.Substring(pkgFilesConfig1.IndexOf("|Win32_Release|")+"|Win32_Release|".Length);
+                            string pkgFilesWin32Debug = pkgFilesWin32.Substring(pkgFilesWin32.IndexOf("|Win32_Debug|")+"|Win32_Debug|".Length);
+                            pkgFilesWin32Debug = pkgFilesWin32Debug.Substring(0, pkgFilesWin32Debug.IndexOf("|Win32_Release|"));
+                            string pkgFilesWin32Release = pkgFilesWin32.Substring(pkgFilesWin32.IndexOf("|Win32_Release|")+"|Win32_Release|".Length);
                             pkgFilesSpecific = @"ifeq ($(V),Win32_Debug)" + Environment.NewLine + 
                                                @"#Win32_Debug package settings" +  Environment.NewLine +
-                                               @"BREWMP_INPUT = " + GetPackageString(pkgFilesConfig1ConfigWin32_Debug) + Environment.NewLine +
+                                               @"BREWMP_INPUT = " + GetPackageString(pkgFilesWin32Debug) + Environment.NewLine +
                                                @"endif" +  Environment.NewLine + Environment.NewLine +
                                                @"ifeq ($(V),Win32_Release)" +  Environment.NewLine + 
                                                @"#Win32_Release package settings" +  Environment.NewLine +
-                                               @"BREWMP_INPUT = " + GetPackageString(pkgFilesConfig1ConfigWin32_Release) + Environment.NewLine + 
+                                               @"BREWMP_INPUT = " + GetPackageString(pkgFilesWin32Release) + Environment.NewLine + 
                                                @"endif" +  Environment.NewLine + Environment.NewLine;
                                               
                             pkgFilesString += pkgFilesSpecific;                        
@@ -300,7 +300,7 @@ namespace MakefileGenerator
 
                         pkgFilesSpecific = @"ifneq ($(V_TARGET),Win32)" +  Environment.NewLine + 
                                            @"#Arm package settings"  + Environment.NewLine +
-                                           @"BREWMP_INPUT = " + GetPackageString(pkgFilesConfig2) + Environment.NewLine +
+                                           @"BREWMP_INPUT = " + GetPackageString(pkgFilesArm) + Environment.NewLine +
                                            @"endif";
                         
                         pkgFilesString += pkgFilesSpecific;
