@@ -484,23 +484,23 @@ namespace MakefileGenerator
                {
                   if (removePath && pathList[i].Contains("\\"))
                   {
-                     string noPathExists = pathList[i].Substring(pathList[i].LastIndexOf("\\") + 1);
-                     pathToFiles += noPathExists.Substring(0, noPathExists.LastIndexOf("."));
+                     string fileName = pathList[i].Substring(pathList[i].LastIndexOf("\\") + 1);
+                     pathToFiles += fileName.Substring(0, fileName.LastIndexOf("."));
                   }
                   else
                   {
-                     string withPathExists = pathList[i].Substring(0, pathList[i].LastIndexOf(".")).Replace("\\", "/");
+                     string fileWithPath = pathList[i].Substring(0, pathList[i].LastIndexOf(".")).Replace("\\", "/");
                      //Replace known variables with the qmake specific ones.
-                     withPathExists = withPathExists.Replace("$(BREWMP_PLATFORM)", "$(BREWMP_PLATFORM_DIR)");
-                     withPathExists = withPathExists.Replace("${BREWMP_PLATFORM}", "$(BREWMP_PLATFORM_DIR)");
-                     withPathExists = withPathExists.Replace("$(BREWMPSDK)", "$(BREWMP_PLATFORM_DIR)");
-                     withPathExists = withPathExists.Replace("${BREWMPSDK}", "$(BREWMP_PLATFORM_DIR)");
+                     fileWithPath = fileWithPath.Replace("$(BREWMP_PLATFORM)", "$(BREWMP_PLATFORM_DIR)");
+                     fileWithPath = fileWithPath.Replace("${BREWMP_PLATFORM}", "$(BREWMP_PLATFORM_DIR)");
+                     fileWithPath = fileWithPath.Replace("$(BREWMPSDK)", "$(BREWMP_PLATFORM_DIR)");
+                     fileWithPath = fileWithPath.Replace("${BREWMPSDK}", "$(BREWMP_PLATFORM_DIR)");
                      
-                     if (Path.IsPathRooted(withPathExists) || withPathExists.Trim().Contains(" "))
+                     if (Path.IsPathRooted(fileWithPath) || fileWithPath.Trim().Contains(" "))
                      {
-                        withPathExists = "$(call _shortname," + withPathExists + ")";
+                        fileWithPath = "$(call _shortname," + fileWithPath + ")";
                      }
-                     pathToFiles += withPathExists;
+                     pathToFiles += fileWithPath;
                   }
                }
                else
